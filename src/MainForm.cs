@@ -73,6 +73,7 @@ namespace QuavoNia
             BuildHeader();
             BuildContent();
             Resize += (s, e) => { LayoutHeader(); LayoutContent(); };
+            Shown += (s, e) => LayoutNav();
             Shown += async (s, e) => await LoadHomeAsync();
 
             _wheelFilter = new WheelScrollFilter(this);

@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.Globalization;
 using System.IO;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
@@ -421,5 +424,322 @@ namespace QuavoNia
         private readonly MainForm _form;
         public WheelScrollFilter(MainForm form) { _form = form; }
         public bool PreFilterMessage(ref Message m) { return _form.HandleMouseWheel(ref m); }
+    }
+
+    internal static class Program
+    {
+        [STAThread]
+        private static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.Run(new MainForm());
+        }
+    }
+
+    internal static class Ui
+    {
+        public static readonly Color Bg = Color.FromArgb(16, 16, 22);
+        public static readonly Color Panel = Color.FromArgb(24, 24, 32);
+        public static readonly Color Panel2 = Color.FromArgb(34, 34, 44);
+        public static readonly Color Border = Color.FromArgb(54, 54, 66);
+        public static readonly Color Text = Color.FromArgb(240, 234, 224);
+        public static readonly Color Muted = Color.FromArgb(138, 132, 124);
+        public static readonly Color Orange = Color.FromArgb(255, 140, 26);
+        public static readonly Color Gold = Color.FromArgb(255, 200, 80);
+        public static readonly Font BaseFont = new Font("Microsoft YaHei UI", 9F);
+        public static readonly Font SmallFont = new Font("Microsoft YaHei UI", 8F);
+        public static readonly Font BoldFont = new Font("Microsoft YaHei UI", 10F, FontStyle.Bold);
+        public static readonly Font SectionFont = new Font("Microsoft YaHei UI", 16F, FontStyle.Bold);
+    }
+
+    internal sealed class ApiException : Exception
+    {
+        public int StatusCode { get; private set; }
+
+        public ApiException(int statusCode, string message) : base(message)
+        {
+            StatusCode = statusCode;
+        }
+    }
+
+    internal sealed class ApiClient
+    {
+        private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
+        private static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
+
+        public string BaseUrl { get; private set; }
+        public string Token { get; set; }
+
+        public ApiClient(string baseUrl)
+        {
+            BaseUrl = (baseUrl ?? "").Trim().TrimEnd('/');
+        }
+
+        public Task<Dictionary<string, object>> GetHomeAsync() { return SendAsync(HttpMethod.Get, "/api/box/home", null); }
+        public Task<Dictionary<string, object>> MeAsync() { return SendAsync(HttpMethod.Get, "/api/box/me", null); }
+        public Task<Dictionary<string, object>> LogoutAsync() { return SendAsync(HttpMethod.Post, "/api/box/logout", null); }
+        public Task<Dictionary<string, object>> WechatCodeAsync() { return SendAsync(HttpMethod.Post, "/api/box/wechat/code", null); }
+
+        public Task<Dictionary<string, object>> LoginAsync(string email, string password)
+        {
+            return SendAsync(HttpMethod.Post, "/api/box/login", new Dictionary<string, object> { { "email", email }, { "password", password } });
+        }
+
+        public Task<Dictionary<string, object>> WechatPollAsync(string pollToken)
+        {
+            return SendAsync(HttpMethod.Get, "/api/box/wechat/poll?poll_token=" + Uri.EscapeDataString(pollToken ?? ""), null);
+        }
+
+        private async Task<Dictionary<string, object>> SendAsync(HttpMethod method, string path, object body)
+        {
+            using (HttpRequestMessage request = new HttpRequestMessage(method, new Uri(BaseUrl + path, UriKind.Absolute)))
+            {
+                if (!string.IsNullOrEmpty(Token)) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Token);
+                if (body != null) request.Content = new StringContent(Json.Serialize(body), Encoding.UTF8, "application/json");
+                using (HttpResponseMessage response = await Http.SendAsync(request))
+                {
+                    string text = await response.Content.ReadAsStringAsync();
+                    Dictionary<string, object> data = null;
+                    try { data = Json.DeserializeObject(text) as Dictionary<string, object>; } catch (ArgumentException) { }
+                    if (!response.IsSuccessStatusCode)
+                    {
+                        string message = JsonHelp.Str(data, "message");
+                        throw new ApiException((int)response.StatusCode, message.Length > 0 ? message : "服务器返回错误 " + (int)response.StatusCode);
+                    }
+                    return data ?? new Dictionary<string, object>();
+                }
+            }
+        }
+    }
+
+    internal static class JsonHelp
+    {
+        public static string Str(Dictionary<string, object> data, string key)
+        {
+            object value;
+            if (data == null || !data.TryGetValue(key, out value) || value == null) return "";
+            return Convert.ToString(value, CultureInfo.InvariantCulture);
+        }
+
+        public static int Int(Dictionary<string, object> data, string key)
+        {
+            int value;
+            return int.TryParse(Str(data, key), NumberStyles.Integer, CultureInfo.InvariantCulture, out value) ? value : 0;
+        }
+
+        public static bool Bool(Dictionary<string, object> data, string key, bool fallback)
+        {
+            object value;
+            if (data == null || !data.TryGetValue(key, out value) || !(value is bool)) return fallback;
+            return (bool)value;
+        }
+
+        public static Dictionary<string, object> Dict(Dictionary<string, object> data, string key)
+        {
+            object value;
+            if (data == null || !data.TryGetValue(key, out value)) return null;
+            return value as Dictionary<string, object>;
+        }
+
+        public static object[] Array(Dictionary<string, object> data, string key)
+        {
+            object value;
+            if (data == null || !data.TryGetValue(key, out value)) return new object[0];
+            return value as object[] ?? new object[0];
+        }
+    }
+
+    internal static class AppConfig
+    {
+        private static string FilePath
+        {
+            get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "fenrovan-box.ini"); }
+        }
+
+        public static string LoadApiBase()
+        {
+            if (!File.Exists(FilePath)) return "";
+            foreach (string line in File.ReadAllLines(FilePath))
+            {
+                int eq = line.IndexOf('=');
+                if (eq > 0 && line.Substring(0, eq).Trim().Equals("ApiBase", StringComparison.OrdinalIgnoreCase))
+                {
+                    return line.Substring(eq + 1).Trim();
+                }
+            }
+            return "";
+        }
+
+        public static void SaveApiBase(string apiBase)
+        {
+            File.WriteAllText(FilePath, "ApiBase=" + apiBase + "\r\n");
+        }
+    }
+
+    internal static class TokenStore
+    {
+        private static string FilePath
+        {
+            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FENROVANBox", "token"); }
+        }
+
+        public static string Load()
+        {
+            if (!File.Exists(FilePath)) return null;
+            string token = File.ReadAllText(FilePath).Trim();
+            return token.Length > 0 ? token : null;
+        }
+
+        public static void Save(string token)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
+            File.WriteAllText(FilePath, token);
+        }
+
+        public static void Clear()
+        {
+            if (File.Exists(FilePath)) File.Delete(FilePath);
+        }
+    }
+
+    internal sealed class Slide
+    {
+        public string Title { get; set; }
+        public string Subtitle { get; set; }
+        public string ImageUrl { get; set; }
+        public string TargetUrl { get; set; }
+        public string ButtonText { get; set; }
+    }
+
+    internal sealed class HeroControl : Control
+    {
+        private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
+        private readonly Dictionary<string, Image> _images = new Dictionary<string, Image>();
+        private readonly System.Windows.Forms.Timer _timer = new System.Windows.Forms.Timer { Interval = 5000 };
+        private readonly Button _play;
+        private List<Slide> _slides = new List<Slide>();
+        private int _index;
+
+        public event Action<string> PlayRequested;
+
+        public HeroControl()
+        {
+            DoubleBuffered = true;
+            SetStyle(ControlStyles.ResizeRedraw, true);
+            BackColor = Ui.Panel;
+
+            _play = new Button
+            {
+                Visible = false,
+                Size = new Size(136, 40),
+                FlatStyle = FlatStyle.Flat,
+                FlatAppearance = { BorderSize = 0 },
+                BackColor = Ui.Orange,
+                ForeColor = Color.FromArgb(27, 16, 4),
+                Font = new Font("Microsoft YaHei UI", 10F, FontStyle.Bold)
+            };
+            _play.Click += (s, e) =>
+            {
+                Slide slide = Current;
+                if (slide != null && PlayRequested != null) PlayRequested(slide.TargetUrl);
+            };
+            Controls.Add(_play);
+            _timer.Tick += (s, e) => ShowSlide(_index + 1);
+        }
+
+        internal Slide Current
+        {
+            get { return _index < _slides.Count ? _slides[_index] : null; }
+        }
+
+        public void SetSlides(List<Slide> slides)
+        {
+            _slides = slides ?? new List<Slide>();
+            foreach (Slide slide in _slides) LoadImage(slide.ImageUrl);
+            _timer.Enabled = _slides.Count > 1;
+            ShowSlide(0);
+        }
+
+        private void ShowSlide(int index)
+        {
+            _index = _slides.Count == 0 ? 0 : index % _slides.Count;
+            Slide slide = Current;
+            _play.Visible = slide != null && !string.IsNullOrEmpty(slide.TargetUrl);
+            if (slide != null) _play.Text = slide.ButtonText;
+            Invalidate();
+        }
+
+        private async void LoadImage(string url)
+        {
+            if (string.IsNullOrEmpty(url) || _images.ContainsKey(url)) return;
+            _images[url] = null;
+            try
+            {
+                byte[] data = await Http.GetByteArrayAsync(url);
+                using (MemoryStream ms = new MemoryStream(data))
+                using (Image img = Image.FromStream(ms))
+                {
+                    _images[url] = new Bitmap(img);
+                }
+                Invalidate();
+            }
+            catch
+            {
+                // 图片加载失败时只显示底色
+            }
+        }
+
+        protected override void OnResize(EventArgs e)
+        {
+            base.OnResize(e);
+            _play.Location = new Point(40, Height - 76);
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            Graphics g = e.Graphics;
+            g.Clear(BackColor);
+            Slide slide = Current;
+            if (slide == null || Width <= 0 || Height <= 0) return;
+
+            Image image;
+            if (!string.IsNullOrEmpty(slide.ImageUrl) && _images.TryGetValue(slide.ImageUrl, out image) && image != null)
+            {
+                float scale = Math.Max((float)Width / image.Width, (float)Height / image.Height);
+                float w = image.Width * scale;
+                float h = image.Height * scale;
+                g.InterpolationMode = InterpolationMode.HighQualityBicubic;
+                g.DrawImage(image, (Width - w) / 2, (Height - h) / 2, w, h);
+            }
+
+            Rectangle shade = new Rectangle(0, Height / 3, Width, Height - Height / 3);
+            using (LinearGradientBrush brush = new LinearGradientBrush(shade, Color.FromArgb(0, Ui.Bg), Color.FromArgb(235, Ui.Bg), LinearGradientMode.Vertical))
+            {
+                g.FillRectangle(brush, shade);
+            }
+
+            g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
+            using (Font titleFont = new Font("Microsoft YaHei UI", 24F, FontStyle.Bold))
+            using (Brush titleBrush = new SolidBrush(Ui.Text))
+            using (Brush subBrush = new SolidBrush(Ui.Muted))
+            {
+                g.DrawString(slide.Title ?? "", titleFont, titleBrush, new RectangleF(36, Height - 190, Width - 72, 50));
+                g.DrawString(slide.Subtitle ?? "", Ui.BaseFont, subBrush, new RectangleF(40, Height - 136, Width - 80, 48));
+            }
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                _timer.Dispose();
+                foreach (Image image in _images.Values)
+                {
+                    if (image != null) image.Dispose();
+                }
+                _images.Clear();
+            }
+            base.Dispose(disposing);
+        }
     }
 }

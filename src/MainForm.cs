@@ -447,9 +447,9 @@ namespace QuavoNia
             _serverFlow.Width = innerWidth - 48;
             _latestFlow.Width = innerWidth - 48;
 
-            int maxScroll = Math.Max(0, _inner.Height - _content.ClientSize.Height);
+            int maxScroll = Math.Max(0, _inner.Height + 72 - _content.ClientSize.Height);
             _scrollOffset = Math.Max(0, Math.Min(maxScroll, _scrollOffset));
-            _inner.Top = -_scrollOffset;
+            _inner.Top = 72 - _scrollOffset;
             if (_content != null) _content.HideBars();
         }
 
@@ -467,9 +467,9 @@ namespace QuavoNia
 
         private void ScrollContent(int amount)
         {
-            int maxScroll = Math.Max(0, _inner.Height - _content.ClientSize.Height);
+            int maxScroll = Math.Max(0, _inner.Height + 72 - _content.ClientSize.Height);
             _scrollOffset = Math.Max(0, Math.Min(maxScroll, _scrollOffset + amount));
-            _inner.Top = -_scrollOffset;
+            _inner.Top = 72 - _scrollOffset;
             _content.HideBars();
         }
 
@@ -584,7 +584,7 @@ namespace QuavoNia
             _content.ResumeLayout();
             SetActiveNav("home");
             LayoutContent();
-            _inner.Top = -_scrollOffset;
+            _inner.Top = 72 - _scrollOffset;
             _content.HideBars();
         }
 

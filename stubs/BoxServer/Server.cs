@@ -1,8 +1,9 @@
 // Working replacement of the box server, the site's own backend that can't be had here. It does
 // every call of shared box-api.md over HttpListener: the home page from data/home.json, members
-// from data/members.json, tokens and WeChat codes held in memory, images from data/images and
-// launchers from data/downloads. POST /api/box/wechat/message stands in for the message that a
-// user sends to the WeChat official account.
+// from data/members.json, tokens kept in data/sessions.json (made at run time) so that logins
+// outlive the server, WeChat codes held in memory, images from data/images and launchers from
+// data/downloads. POST /api/box/wechat/message stands in for the message that a user sends to
+// the WeChat official account.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -24,6 +25,7 @@ namespace BoxServer
         private readonly string _dataDir;
         private readonly object _lock = new object();
         private readonly Dictionary<string, string> _sessions = new Dictionary<string, string>();
+        private string SessionsFile { get { return Path.Combine(_dataDir, "sessions.json"); } }
         private readonly Dictionary<string, WechatCode> _codes = new Dictionary<string, WechatCode>();
 
         // How long a WeChat login code lives, in seconds.
@@ -40,6 +42,7 @@ namespace BoxServer
         public Server(string dataDir, int port)
         {
             _dataDir = dataDir;
+            if (File.Exists(SessionsFile)) _sessions = _json.Deserialize<Dictionary<string, string>>(File.ReadAllText(SessionsFile, Encoding.UTF8));
             _listener.Prefixes.Add("http://localhost:" + port + "/");
         }
 
@@ -171,7 +174,11 @@ namespace BoxServer
 
         private void Logout(HttpListenerContext context)
         {
-            lock (_lock) _sessions.Remove(BearerToken(context.Request));
+            lock (_lock)
+            {
+                _sessions.Remove(BearerToken(context.Request));
+                SaveSessions();
+            }
             Send(context, 200, Message("已退出登录。"));
         }
 
@@ -240,8 +247,18 @@ namespace BoxServer
         private Dictionary<string, object> SignIn(Dictionary<string, object> member)
         {
             string token = NewToken();
-            lock (_lock) _sessions[token] = Field(member, "email");
+            lock (_lock)
+            {
+                _sessions[token] = Field(member, "email");
+                SaveSessions();
+            }
             return new Dictionary<string, object> { { "token", token }, { "member", PublicMember(member) } };
+        }
+
+        // Called under _lock.
+        private void SaveSessions()
+        {
+            File.WriteAllText(SessionsFile, _json.Serialize(_sessions), Encoding.UTF8);
         }
 
         private Dictionary<string, object> FindMember(string email)

@@ -21,6 +21,9 @@ namespace QuavoNia.Tests
     {
         private static readonly BlockingCollection<Action> Work = new BlockingCollection<Action>();
         private static Exception _failure;
+        // Why the thread could not start Windows Forms (no display, say): Run reports it, since the
+        // test host drops an exception that ends a thread, and Run would wait for that thread forever.
+        private static Exception _noWindowsForms;
 
         // Mono hands a URL that the program opens to Process.Start as a program name looked up on
         // PATH; a script at that name, in a folder first on PATH, writes the URL down instead.
@@ -42,7 +45,8 @@ namespace QuavoNia.Tests
 
             Thread thread = new Thread(() =>
             {
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                try { SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext()); }
+                catch (Exception ex) { _noWindowsForms = ex; }
                 foreach (Action action in Work.GetConsumingEnumerable()) action();
             });
             thread.SetApartmentState(ApartmentState.STA);
@@ -58,13 +62,15 @@ namespace QuavoNia.Tests
                 Work.Add(() =>
                 {
                     _failure = null;
-                    try { body(); }
-                    catch (Exception ex) { error = ex; }
-                    finally
+                    try
                     {
-                        foreach (Form form in Application.OpenForms.Cast<Form>().ToList()) form.Dispose();
-                        done.Set();
+                        if (_noWindowsForms != null) throw new InvalidOperationException("Windows Forms did not start", _noWindowsForms);
+                        body();
                     }
+                    catch (Exception ex) { error = ex; }
+                    try { foreach (Form form in Application.OpenForms.Cast<Form>().ToList()) form.Dispose(); }
+                    catch (Exception ex) { error = error ?? ex; }
+                    done.Set();
                 });
                 done.Wait();
             }

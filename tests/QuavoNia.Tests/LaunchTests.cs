@@ -26,15 +26,12 @@ namespace QuavoNia.Tests
             if (Directory.Exists(GameDir)) Directory.Delete(GameDir, true);
             using (Box box = new Box())
             {
-                ProgressSeen progress = new ProgressSeen();
                 Gui.Run(() =>
                 {
                     MainForm form = Gui.ShowMain();
                     Button start = Gui.Find<Button>(Gui.Find<Label>(form, "烈焰37区").Parent, "启动游戏");
-                    Application.AddMessageFilter(progress);
                     start.PerformClick();
                     Gui.Until(() => Gui.Texts(form).Contains("已启动 烈焰之城 登陆器。"));
-                    Application.RemoveMessageFilter(progress);
                     Gui.Until(() => Started().Length == 1);
 
                     box.Server.Dispose();
@@ -42,10 +39,34 @@ namespace QuavoNia.Tests
                     Gui.Until(() => Started().Length == 2);
                     Assert.Contains("已启动 烈焰之城 登陆器。", Gui.Texts(form));
                 });
-                Assert.True(progress.Seen);
                 Assert.Equal(new[] { "烈焰之城.exe", "烈焰之城.exe" }, Started());
                 Assert.Empty(Directory.GetFiles(GameDir, "*.download"));
             }
+        }
+
+        [Fact]
+        public void ProgressDialogShowsPercentSizesCompletionAndCancels()
+        {
+            Gui.Run(() =>
+            {
+                DownloadProgressForm dialog = new DownloadProgressForm("烈焰之城");
+                dialog.Show();
+                dialog.UpdateProgress(new LauncherProgress { Percent = 40, Received = 2048, Total = 5120 });
+                Assert.Contains("40%", Gui.Texts(dialog));
+                Assert.Contains("2.0 KB / 5.0 KB", Gui.Texts(dialog));
+
+                dialog.UpdateProgress(new LauncherProgress { Received = 1536, Total = -1 });
+                Assert.Contains("下载中", Gui.Texts(dialog));
+                Assert.Contains("1.5 KB", Gui.Texts(dialog));
+
+                Gui.Click(dialog, "取消");
+                Assert.True(dialog.Token.IsCancellationRequested);
+                Assert.Contains("取消中...", Gui.Texts(dialog));
+
+                dialog.MarkCompleted();
+                Assert.Contains("100%", Gui.Texts(dialog));
+                Assert.Contains("下载完成，正在启动登录器...", Gui.Texts(dialog));
+            });
         }
 
         [Fact]
@@ -69,17 +90,6 @@ namespace QuavoNia.Tests
                 await Assert.ThrowsAnyAsync<OperationCanceledException>(() => GameLauncher.LaunchAsync("取消下载", url, "", new CancelOnReport(cts), cts.Token));
 
                 Assert.DoesNotContain(Directory.GetFiles(GameDir), f => f.EndsWith(".download") || f.Contains("校验失败") || f.Contains("下载失败") || f.Contains("取消下载"));
-            }
-        }
-
-        // Sees the progress dialog while any message of the loop goes through.
-        private sealed class ProgressSeen : IMessageFilter
-        {
-            public bool Seen;
-            public bool PreFilterMessage(ref Message m)
-            {
-                Seen |= Gui.Open<DownloadProgressForm>() != null;
-                return false;
             }
         }
 

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
@@ -57,16 +58,65 @@ namespace QuavoNia.Tests
                     Assert.Contains("28 个区服", Gui.Texts(latestCard.Parent));
                 });
 
-                box.Edit<Dictionary<string, object>>("home.json", home => home["side_items"] = new object[0]);
+                box.Edit<Dictionary<string, object>>("home.json", home =>
+                {
+                    home["side_items"] = new object[0];
+                    ((Dictionary<string, object>)home["settings"])["logo_url"] = "/images/cover.png";
+                });
                 Gui.Run(() =>
                 {
                     MainForm form = Gui.ShowMain();
-                    List<string> side = Gui.Texts(Gui.Find<Label>(form, "推荐").Parent);
+                    Control header = Gui.Find<Button>(form, "游戏首页").Parent;
+                    Gui.Until(() => Gui.All(header).OfType<PictureBox>().Any(p => p.Visible && p.Image != null));
+                    Assert.DoesNotContain("烈焰盒子", Gui.Texts(header));
+                    Assert.DoesNotContain("BOX TEST", Gui.Texts(header));
+
+                    // The side panel is built once the logo has loaded.
+                    Control sidePanel = Gui.Find<Label>(form, "推荐").Parent;
+                    Gui.Until(() => Gui.Texts(sidePanel).Contains("冰雪王座"));
+                    List<string> side = Gui.Texts(sidePanel);
                     Assert.Equal(new[] { "1", "烈焰之城", "12,860 人在玩", "开玩" }, side.Skip(1).Take(4));
-                    Assert.Contains("冰雪王座", side);
                     Assert.Contains("6 个区服", side);
                 });
             }
+        }
+
+        [Fact]
+        public void HomePageStartsBelowTheHeaderAndScrollsWithTheWheelDownToTheLastCards()
+        {
+            using (new Box())
+            {
+                Gui.Run(() =>
+                {
+                    MainForm form = Gui.ShowMain();
+                    Control header = Gui.Find<Button>(form, "游戏首页").Parent;
+                    Label sideTitle = Gui.Find<Label>(form, "人气好服榜");
+                    Assert.True(TopIn(form, sideTitle) >= header.Bottom, "side title at " + TopIn(form, sideTitle) + ", header ends at " + header.Bottom);
+
+                    HiddenScrollPanel content = Gui.All(form).OfType<HiddenScrollPanel>().Single();
+                    Rectangle visible = Rectangle.Intersect(content.RectangleToScreen(content.ClientRectangle), Screen.PrimaryScreen.Bounds);
+                    Cursor.Position = new Point(visible.X + visible.Width / 2, visible.Y + visible.Height / 2);
+                    Message wheelDown = Message.Create(content.Handle, 0x020A, new IntPtr(-120 << 16), IntPtr.Zero);
+                    int top = TopIn(form, sideTitle);
+                    Assert.True(form.HandleMouseWheel(ref wheelDown));
+                    Assert.True(TopIn(form, sideTitle) < top);
+                    for (int i = 0; i < 20; i++) form.HandleMouseWheel(ref wheelDown);
+                    Button last = Gui.Find<Button>(Gui.Find<Label>(form, "冰雪单职业").Parent, "启动游戏");
+                    int lastTop = TopIn(content, last);
+                    Assert.True(lastTop >= 0 && lastTop + last.Height <= content.ClientSize.Height, "button at " + lastTop + " in " + content.ClientSize.Height);
+
+                    Gui.Click(form, "精品版本");
+                    Assert.False(form.HandleMouseWheel(ref wheelDown));
+                });
+            }
+        }
+
+        // A control's top in the client coordinates of a control that holds it.
+        private static int TopIn(Control holder, Control control)
+        {
+            int top = 0;
+            for (Control c = control; c != holder; c = c.Parent) top += c.Top;
+            return top;
         }
 
         [Fact]

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.ExceptionServices;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
@@ -24,6 +25,13 @@ namespace QuavoNia.Tests
         // Why the thread could not start Windows Forms (no display, say): Run reports it, since the
         // test host drops an exception that ends a thread, and Run would wait for that thread forever.
         private static Exception _noWindowsForms;
+
+        // libgdiplus opens the display and closes it again as it starts; Xvfb resets once its last
+        // client has left, and refuses Windows Forms' own connection if it comes during the reset.
+        // A connection held open for the whole run keeps the server from resetting.
+        [DllImport("libX11")]
+        private static extern IntPtr XOpenDisplay(IntPtr name);
+        private static readonly IntPtr KeptDisplay = XOpenDisplay(IntPtr.Zero);
 
         // Mono hands a URL that the program opens to Process.Start as a program name looked up on
         // PATH; a script at that name, in a folder first on PATH, writes the URL down instead.

@@ -132,6 +132,16 @@ namespace QuavoNia.Tests
             return Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.GetType().Name == "MessageBoxForm");
         }
 
+        // Once a message box opens, notes its text and closes it.
+        public static void CloseMessageBox(List<string> texts)
+        {
+            When(() => MessageBox() != null, () =>
+            {
+                texts.Add(MessageBox().Text);
+                MessageBox().Close();
+            });
+        }
+
         public static IEnumerable<Control> All(Control root)
         {
             foreach (Control child in root.Controls)

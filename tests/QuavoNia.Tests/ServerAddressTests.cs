@@ -25,11 +25,7 @@ namespace QuavoNia.Tests
                         address.Text = " example.com/ ";
                         seen.Add(prompt.ApiBase);
                         address.Text = "";
-                        Gui.When(() => Gui.MessageBox() != null, () =>
-                        {
-                            seen.Add(Gui.MessageBox().Text);
-                            Gui.MessageBox().Close();
-                        });
+                        Gui.CloseMessageBox(seen);
                         Gui.Click(prompt, "保存并连接");
                         seen.Add(prompt.Visible ? "still open" : "closed");
                         address.Text = box.Url + "/";
@@ -58,11 +54,7 @@ namespace QuavoNia.Tests
                     prompts++;
                     Gui.Click(Gui.Open<ServerConfigForm>(), "取消");
                 });
-                Gui.When(() => Gui.MessageBox() != null, () =>
-                {
-                    boxes.Add(Gui.MessageBox().Text);
-                    Gui.MessageBox().Close();
-                });
+                Gui.CloseMessageBox(boxes);
                 MainForm form = new MainForm();
                 form.Show();
                 Gui.Until(() => Gui.Texts(form).Contains(Failure) && boxes.Count == 1);
@@ -75,11 +67,7 @@ namespace QuavoNia.Tests
                     Gui.All(Gui.Open<ServerConfigForm>()).OfType<TextBox>().Single().Text = dead + "/";
                     Gui.Click(Gui.Open<ServerConfigForm>(), "保存并连接");
                 });
-                Gui.When(() => Gui.MessageBox() != null, () =>
-                {
-                    boxes.Add(Gui.MessageBox().Text);
-                    Gui.MessageBox().Close();
-                });
+                Gui.CloseMessageBox(boxes);
                 form = new MainForm();
                 form.Show();
                 Gui.Until(() => Gui.Texts(form).Contains(Failure) && boxes.Count == 2);

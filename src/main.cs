@@ -636,7 +636,7 @@ namespace QuavoNia
                 FlatAppearance = { BorderSize = 0 },
                 BackColor = Ui.Orange,
                 ForeColor = Color.FromArgb(27, 16, 4),
-                Font = new Font("Microsoft YaHei UI", 10F, FontStyle.Bold)
+                Font = Ui.BoldFont
             };
             _play.Click += (s, e) =>
             {

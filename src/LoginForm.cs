@@ -324,11 +324,12 @@ namespace QuavoNia
                 var data = await _api.WechatCodeAsync();
                 _pollToken = JsonHelp.Str(data, "poll_token");
                 _code.Text = JsonHelp.Str(data, "code");
-                // expires_in is read as seconds, and 300 is used when the value is null. For
-                // example, expires_in = 120 gives a deadline two minutes after the response
+                // expires_in is read as seconds, and 300 is used when the value is null or missing.
+                // For example, expires_in = 120 gives a deadline two minutes after the response
                 // arrives. Convert.ToInt32 throws on a non-numeric value, and the catch below then
                 // shows that message.
-                _expiresAt = DateTime.UtcNow.AddSeconds(Convert.ToInt32(data["expires_in"] ?? 300));
+                object expiresIn;
+                _expiresAt = DateTime.UtcNow.AddSeconds(Convert.ToInt32(data.TryGetValue("expires_in", out expiresIn) ? expiresIn ?? 300 : 300));
                 _status.Text = "等待扫码并发送登录码...";
                 var qrUrl = JsonHelp.Str(data, "qr_url");
                 // An empty qr_url falls back to a fixed image under the API base URL. LoadAsync
@@ -364,9 +365,11 @@ namespace QuavoNia
                 return;
             }
             _polling = true;
+            // The code that this poll asks about; a Refresh while it is pending loads another one.
+            string pollToken = _pollToken;
             try
             {
-                var data = await _api.WechatPollAsync(_pollToken);
+                var data = await _api.WechatPollAsync(pollToken);
                 var token = JsonHelp.Str(data, "token");
                 // A non-empty token means the code was confirmed, and it takes priority over any
                 // status field in the same response.
@@ -380,9 +383,9 @@ namespace QuavoNia
                     return;
                 }
                 var status = JsonHelp.Str(data, "status");
-                // Only "expired" and "used" end polling here. Any other status, or none, leaves
-                // the timer running.
-                if (status == "expired" || status == "used")
+                // Only "expired" and "used" end polling here, and only for the code still shown.
+                // Any other status, or none, leaves the timer running.
+                if ((status == "expired" || status == "used") && pollToken == _pollToken)
                 {
                     _timer.Stop();
                     _status.Text = "登录码已失效，请刷新。";
@@ -390,10 +393,10 @@ namespace QuavoNia
             }
             catch (ApiException ex)
             {
-                // A 404 means the server does not recognise the poll token, so polling stops.
-                // Other API errors are ignored and retried on the next tick until the code
-                // expires.
-                if (ex.StatusCode == 404)
+                // A 404 means the server does not recognise the poll token, so polling stops,
+                // unless a Refresh has loaded another code meanwhile. Other API errors are ignored
+                // and retried on the next tick until the code expires.
+                if (ex.StatusCode == 404 && pollToken == _pollToken)
                 {
                     _timer.Stop();
                     _status.Text = "登录码无效，请刷新。";

@@ -578,6 +578,11 @@ namespace QuavoNia
         private void ShowHome()
         {
             _content.SuspendLayout();
+            foreach (Control c in _content.Controls)
+            {
+                if (c == _inner) continue;
+                c.Dispose();
+            }
             _content.Controls.Clear();
             _content.AutoScroll = false;
             _content.Controls.Add(_inner);

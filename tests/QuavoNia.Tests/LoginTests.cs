@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -82,6 +83,39 @@ namespace QuavoNia.Tests
                     wechat.Show();
                     Gui.Until(() => Gui.Find<Label>(wechat, "登录码已过期，请刷新。") != null);
                 });
+
+                // A code response that leaves out expires_in: the code is shown and polled.
+                int polls = 0;
+                using (HttpListener listener = new HttpListener())
+                {
+                    string url = "http://localhost:" + Box.FreePort();
+                    listener.Prefixes.Add(url + "/");
+                    listener.Start();
+                    new Thread(() =>
+                    {
+                        try
+                        {
+                            while (true)
+                            {
+                                HttpListenerContext context = listener.GetContext();
+                                bool poll = context.Request.Url.AbsolutePath.EndsWith("/poll");
+                                if (poll) Interlocked.Increment(ref polls);
+                                byte[] body = Encoding.UTF8.GetBytes(poll ? "{\"status\":\"pending\"}" : "{\"code\":\"123456\",\"poll_token\":\"p\",\"qr_url\":\"" + box.Url + "/images/wechat-qr.png\"}");
+                                context.Response.OutputStream.Write(body, 0, body.Length);
+                                context.Response.Close();
+                            }
+                        }
+                        catch { }
+                    }) { IsBackground = true }.Start();
+                    Gui.Run(() =>
+                    {
+                        WechatLoginForm wechat = new WechatLoginForm(new ApiClient(url));
+                        wechat.Show();
+                        Gui.Until(() => Gui.Find<Label>(wechat, "123456") != null);
+                        Assert.NotNull(Gui.Find<Label>(wechat, "等待扫码并发送登录码..."));
+                        Gui.Until(() => polls > 0);
+                    });
+                }
             }
         }
 

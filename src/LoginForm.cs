@@ -329,7 +329,8 @@ namespace QuavoNia
                 // arrives. Convert.ToInt32 throws on a non-numeric value, and the catch below then
                 // shows that message.
                 object expiresIn;
-                _expiresAt = DateTime.UtcNow.AddSeconds(Convert.ToInt32(data.TryGetValue("expires_in", out expiresIn) ? expiresIn ?? 300 : 300));
+                data.TryGetValue("expires_in", out expiresIn);
+                _expiresAt = DateTime.UtcNow.AddSeconds(Convert.ToInt32(expiresIn ?? 300));
                 _status.Text = "等待扫码并发送登录码...";
                 var qrUrl = JsonHelp.Str(data, "qr_url");
                 // An empty qr_url falls back to a fixed image under the API base URL. LoadAsync

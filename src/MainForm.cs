@@ -244,8 +244,8 @@ namespace QuavoNia
         {
             if (_header == null) return;
             int w = _header.ClientSize.Width;
-            int windowButtonLeft = w - 40;
-            int closeLeft = w - 78;
+            int closeLeft = w - 40;
+            int minimizeLeft = w - 78;
             int loginLeft = w - 190;
             int memberLeft = w - 390;
 
@@ -258,8 +258,8 @@ namespace QuavoNia
                 for (int i = _header.Controls.Count - 1; i >= 0; i--)
                 {
                     Control c = _header.Controls[i];
-                    if (c is Button && c.Text == "—") { c.Location = new Point(closeLeft, 19); c.Size = new Size(32, 34); }
-                    else if (c is Button && c.Text == "×") { c.Location = new Point(windowButtonLeft, 19); c.Size = new Size(32, 34); }
+                    if (c is Button && c.Text == "—") { c.Location = new Point(minimizeLeft, 19); c.Size = new Size(32, 34); }
+                    else if (c is Button && c.Text == "×") { c.Location = new Point(closeLeft, 19); c.Size = new Size(32, 34); }
                 }
             }
             LayoutNav();

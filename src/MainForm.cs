@@ -174,7 +174,7 @@ namespace QuavoNia
                 ForeColor = Ui.Muted,
                 Font = new Font("Microsoft YaHei UI", 12F)
             };
-            minimize.Click += (s, e) => { WindowState = System.Windows.Forms.FormWindowState.Minimized; };
+            minimize.Click += (s, e) => { WindowState = FormWindowState.Minimized; };
             _header.Controls.Add(minimize);
 
             Button close = new Button

@@ -1411,11 +1411,10 @@ namespace QuavoNia
             button.Enabled = false;
             button.Text = "启动中...";
             _noticeLabel.Text = "正在准备启动 " + name + " ...";
-            Progress<LauncherProgress> progress = null;
             using (DownloadProgressForm progressForm = new DownloadProgressForm(name))
             {
                 progressForm.Show(this);
-                progress = new Progress<LauncherProgress>(progressForm.UpdateProgress);
+                Progress<LauncherProgress> progress = new Progress<LauncherProgress>(progressForm.UpdateProgress);
                 try
                 {
                     await GameLauncher.LaunchAsync(name, launcherUrl, launcherMd5, progress, progressForm.Token);

@@ -246,8 +246,7 @@ namespace QuavoNia
         private static string SafeName(string value)
         {
             StringBuilder builder = new StringBuilder();
-            string text = value ?? "";
-            foreach (char ch in text)
+            foreach (char ch in value ?? "")
             {
                 if (char.IsLetterOrDigit(ch) || ch == '-' || ch == '_')
                 {
